@@ -40,9 +40,10 @@ namespace Listdlls
                     {
                         // The path, where a line has one, is all from its first slash on.
                         int v_start = v_line.IndexOf('/');
-                        if (v_start >= 0 && v_paths.Add(v_line.Substring(v_start)))
+                        string v_path = v_start >= 0 ? v_line.Substring(v_start) : null;
+                        if (v_path != null && v_paths.Add(v_path))
                         {
-                            Console.WriteLine(v_line.Substring(v_start));
+                            Console.WriteLine(v_path);
                         }
                     }
                 }
