@@ -29,8 +29,8 @@ namespace ProcessChecking
 
         /// <summary>
         /// Lowercased substring match, so "svchost" is caught by "host" and "SearchApp" by
-        /// "app"-free rules only if another keyword fits. A true result drops the name from the
-        /// first scan.
+        /// "app"-free rules only if another keyword fits. A true result drops the name from every
+        /// scan.
         /// </summary>
         public static bool IsProcessKeyWord(string processName)
         {
@@ -150,7 +150,7 @@ namespace ProcessChecking
                         if (!HS_WhitelistProcess.Contains((chkProcess.ProcessName)))
                         {
                             //Only get processes of the same session id
-                            if (!HashSet_ProcessName.Contains(chkProcess.ProcessName) && IsProcessRunningSameSession(chkProcess.ProcessName))
+                            if (!HashSet_ProcessName.Contains(chkProcess.ProcessName) && IsProcessRunningSameSession(chkProcess.ProcessName) && !IsProcessKeyWord(chkProcess.ProcessName))
                             {
                                 HashSet_ProcessName.Add(chkProcess.ProcessName);
                             }
@@ -182,7 +182,12 @@ namespace ProcessChecking
 
                     // ReadToEnd blocks until Listdlls closes its output, so each query finishes
                     // before the next starts.
-                    string chkProcessValVueDLL = Process.Start(proc_info).StandardOutput.ReadToEnd();
+                    string chkProcessValVueDLL;
+                    using (Process v_ListdllsProcess = Process.Start(proc_info))
+                    {
+                        chkProcessValVueDLL = v_ListdllsProcess.StandardOutput.ReadToEnd();
+                        v_ListdllsProcess.WaitForExit();
+                    }
                     // Lowercasing makes the match case-insensitive, so "DTM.DLL" in the output
                     // also counts.
                     if (chkProcessValVueDLL.ToLower().Contains("dtm.dll") || chkProcessValVueDLL.ToLower().Contains("valvue3.exe"))
