@@ -117,7 +117,7 @@ namespace ProcessChecking
             {
                 // HashSet uses the default ordinal comparer, so whitelist entries must match
                 // ProcessName exactly, including case.
-                if (!HS_WhitelistProcess.Contains((chkProcess.ProcessName)))
+                if (!HS_WhitelistProcess.Contains(chkProcess.ProcessName))
                 {
                     //Only get processes of the same session id
                     if (!HashSet_ProcessName.Contains(chkProcess.ProcessName) && IsProcessRunningSameSession(chkProcess.ProcessName) && !IsProcessKeyWord(chkProcess.ProcessName))
@@ -147,7 +147,7 @@ namespace ProcessChecking
                     local_process = Process.GetProcesses();
                     foreach (Process chkProcess in local_process)
                     {
-                        if (!HS_WhitelistProcess.Contains((chkProcess.ProcessName)))
+                        if (!HS_WhitelistProcess.Contains(chkProcess.ProcessName))
                         {
                             //Only get processes of the same session id
                             if (!HashSet_ProcessName.Contains(chkProcess.ProcessName) && IsProcessRunningSameSession(chkProcess.ProcessName) && !IsProcessKeyWord(chkProcess.ProcessName))
@@ -174,10 +174,10 @@ namespace ProcessChecking
                     {
                         UseShellExecute = false,
                         RedirectStandardOutput = true,
-                        WorkingDirectory = (Directory.GetCurrentDirectory()),
+                        WorkingDirectory = Directory.GetCurrentDirectory(),
                         FileName = "Listdlls.exe",
                         Arguments = args,
-                        WindowStyle = (ProcessWindowStyle.Hidden)
+                        WindowStyle = ProcessWindowStyle.Hidden
                     };
 
                     // ReadToEnd blocks until Listdlls closes its output, so each query finishes
