@@ -138,12 +138,6 @@ namespace ProcessChecking
                 // again only then, to pick up programs started since the last dialog.
                 if(Dict_v_ProcessOccupyValVue.Count > 0)
                 {
-                    List<Process> list_tmpLocal_process = local_process.ToList();
-                    for (int i = 0; i < list_tmpLocal_process.Count; i++)
-                    {
-                        list_tmpLocal_process.RemoveAt(i);
-                    }
-
                     local_process = Process.GetProcesses();
                     foreach (Process chkProcess in local_process)
                     {
