@@ -64,7 +64,7 @@ namespace ProcessChecking
         }
 
         /// <summary>
-        /// Collects the names of the process names in this session once, then asks Listdlls which
+        /// Collects the names of the processes in this session once, then asks Listdlls which
         /// of them load dtm.dll or valvue3.exe. It repeats the query on each Retry until none match
         /// or the user cancels.
         /// </summary>
